@@ -20,7 +20,9 @@ namespace AgentDockSetup {
         }
 
         public static string WithSlash(string dir) {
-            return dir.EndsWith("\\", StringComparison.Ordinal) ? dir : dir + "\\";
+            // The platform's separator: '\\' on Windows, '/' under Mono on Linux.
+            string slash = Path.DirectorySeparatorChar.ToString();
+            return dir.EndsWith(slash, StringComparison.Ordinal) ? dir : dir + slash;
         }
 
         public static bool IsUnder(string path, string dir) {
@@ -84,7 +86,8 @@ namespace AgentDockSetup {
                 Directory.CreateDirectory(Path.GetDirectoryName(lnkPath));
                 ((IPersistFile)link).Save(lnkPath, false);
             } finally {
-                Marshal.ReleaseComObject(link);
+                // The stand-in of stubs/ShellLink.cs, built off Windows, is no COM object.
+                if (Marshal.IsComObject(link)) Marshal.ReleaseComObject(link);
             }
         }
 
@@ -99,14 +102,18 @@ namespace AgentDockSetup {
                 // A missing or unreadable shortcut yields null, not an exception.
                 return null;
             } finally {
-                Marshal.ReleaseComObject(link);
+                // The stand-in of stubs/ShellLink.cs, built off Windows, is no COM object.
+                if (Marshal.IsComObject(link)) Marshal.ReleaseComObject(link);
             }
         }
 
         public static string StartMenuShortcut() {
             // These are per-user folders and a fixed name, so a reinstall overwrites the same
             // shortcut.
-            return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), "AgentDock.lnk");
+            string programs = Environment.GetFolderPath(Environment.SpecialFolder.Programs);
+            // Mono on Linux has no Start menu ("" here): the desktop's menu folder stands in.
+            if (programs.Length == 0) programs = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "applications");
+            return Path.Combine(programs, "AgentDock.lnk");
         }
 
         public static string DesktopShortcut() {

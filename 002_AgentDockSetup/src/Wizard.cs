@@ -31,6 +31,15 @@ namespace AgentDockSetup {
         /// <summary>
         /// 96 dpi is 100%. For example, 120 dpi gives 1.25 and 144 dpi gives 1.5.
         /// </summary>
+        // The program's own icon at size pixels: the icon group that the compiler embeds as resource
+        // 32512. Null when there is none, and under Mono, where these Windows DLLs don't exist.
+        public static Icon LoadAppIcon(int size) {
+            try {
+                IntPtr h = LoadImage(GetModuleHandle(null), new IntPtr(32512), 1 /* IMAGE_ICON */, size, size, 0);
+                return h == IntPtr.Zero ? null : Icon.FromHandle(h);
+            } catch { return null; }
+        }
+
         public static float ScaleOf(Control c) { using (Graphics g = c.CreateGraphics()) return g.DpiX / 96f; }
 
         // Saves the form's client area as a PNG. DoEvents + an explicit refresh first, so a
@@ -92,6 +101,8 @@ namespace AgentDockSetup {
 
     // An icon drawn into the control's bounds.
     sealed partial class IconBox : Control {
+        readonly Icon _icon;
+
         public IconBox(Icon icon) {
             _icon = icon;
             SetStyle(ControlStyles.Selectable, false);
@@ -127,6 +138,7 @@ namespace AgentDockSetup {
     partial class BaseWindow : Form {
         protected float Dpi = 1f;
         protected Panel Bar;
+        protected Font BodyFont;
 
         /// <summary>
         /// Math.Round rounds halves to even. At 1.25, S(88) is 110 but S(26) is 32, since 32.5

@@ -34,6 +34,7 @@ namespace AgentDockSetup
         /// </summary>
         readonly Panel[] _pages = new Panel[5];
 
+        readonly Font _titleFont, _bigTitleFont;
         Button _back, _next, _cancel;
         TextBox _dirBox;
         Txt _spaceText;
