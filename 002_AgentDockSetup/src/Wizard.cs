@@ -28,9 +28,6 @@ namespace AgentDockSetup {
             get { return SystemInformation.HighContrast ? SystemColors.WindowText : Color.FromArgb(223, 223, 223); }
         }
 
-        /// <summary>
-        /// 96 dpi is 100%. For example, 120 dpi gives 1.25 and 144 dpi gives 1.5.
-        /// </summary>
         // The program's own icon at size pixels: the icon group that the compiler embeds as resource
         // 32512. Null when there is none, and under Mono, where these Windows DLLs don't exist.
         public static Icon LoadAppIcon(int size) {
@@ -40,6 +37,9 @@ namespace AgentDockSetup {
             } catch { return null; }
         }
 
+        /// <summary>
+        /// 96 dpi is 100%. For example, 120 dpi gives 1.25 and 144 dpi gives 1.5.
+        /// </summary>
         public static float ScaleOf(Control c) { using (Graphics g = c.CreateGraphics()) return g.DpiX / 96f; }
 
         // Saves the form's client area as a PNG. DoEvents + an explicit refresh first, so a
