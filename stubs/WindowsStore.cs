@@ -37,10 +37,10 @@ namespace Windows.Services.Store
 
         public static StoreContext GetDefault() => new();
 
-        public Task<StoreAppLicense> GetAppLicenseAsync() => Task.FromResult(new StoreAppLicense(new Dictionary<string, StoreLicense>(AddOnLicenses)));
+        public Task<StoreAppLicense> GetAppLicenseAsync() => Task.FromResult(new StoreAppLicense(AddOnLicenses));
 
         public Task<StoreProductQueryResult> GetAssociatedStoreProductsAsync(IEnumerable<string> productKinds) =>
-            Task.FromResult(new StoreProductQueryResult(QueryError, new Dictionary<string, StoreProduct>(Products)));
+            Task.FromResult(new StoreProductQueryResult(QueryError, Products));
     }
 
     public sealed class StoreAppLicense(IReadOnlyDictionary<string, StoreLicense> addOnLicenses)
