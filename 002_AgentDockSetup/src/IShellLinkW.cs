@@ -1,8 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
 using System.Text;
-using System.Windows.Forms;
-using Microsoft.Win32;
 
 namespace AgentDockSetup
 {
