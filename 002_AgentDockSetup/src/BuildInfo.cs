@@ -1,7 +1,3 @@
-using System;
-using System.Windows.Forms;
-using Microsoft.Win32;
-
 namespace AgentDockSetup
 {
     /// <summary>Product metadata.</summary>
