@@ -65,7 +65,7 @@ namespace AgentDockSetup {
             // entries, so installing again never loses what the original install put down.
             bool freshFolder = true;
             HashSet<string> owned = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            string listPath = Path.Combine(dir, "uninstall.dat");
+            string listPath = Path.Combine(dir, BuildInfo.FileListName);
             if (Directory.Exists(dir)) {
                 if (File.Exists(listPath)) {
                     string[] lines = File.ReadAllLines(listPath);
@@ -73,7 +73,7 @@ namespace AgentDockSetup {
                         if (i == 1) freshFolder = lines[i] != "owned=0";
                         else if (i > 1 && lines[i].Length > 0) owned.Add(lines[i]);
                     }
-                } else if (!File.Exists(Path.Combine(dir, "AgentDock.exe"))) {
+                } else if (!File.Exists(Path.Combine(dir, BuildInfo.ExeName))) {
                     // With no list, a folder counts as owned only when empty, unless it already
                     // holds AgentDock.exe.
                     freshFolder = Directory.GetFileSystemEntries(dir).Length == 0;
@@ -136,8 +136,8 @@ namespace AgentDockSetup {
 
             prog(92, "Adding the uninstaller...");
 
-            string appExe = Path.Combine(dir, "AgentDock.exe");
-            string uninstExe = Path.Combine(dir, "Uninstall.exe");
+            string appExe = Path.Combine(dir, BuildInfo.ExeName);
+            string uninstExe = Path.Combine(dir, BuildInfo.UninstallerName);
             using (Stream src = asm.GetManifestResourceStream("Uninstall.exe")) {
                 if (src == null) throw new Exception("The installer is incomplete: its uninstaller is missing.");
                 // The uninstaller's size counts toward EstimatedSize.
@@ -149,25 +149,24 @@ namespace AgentDockSetup {
             // Written only after every file is in place, so an earlier failure leaves any previous
             // list as it was. Only archive entries are listed.
             var written = new List<string>();
-            written.Add("AgentDock uninstall list v1");
+            written.Add(BuildInfo.FileListHeader);
             written.Add(freshFolder ? "owned=1" : "owned=0");
             written.AddRange(owned);
             File.WriteAllLines(listPath, written.ToArray(), System.Text.Encoding.UTF8);
 
             if (opt.StartMenuShortcut || opt.DesktopShortcut) prog(95, "Creating shortcuts...");
             if (opt.StartMenuShortcut)
-                Util.CreateShortcut(Util.StartMenuShortcut(), appExe, dir, "Run AI coding agents side by side on Windows");
+                Util.CreateShortcut(Util.StartMenuShortcut(), appExe, dir, BuildInfo.Description);
             if (opt.DesktopShortcut)
-                Util.CreateShortcut(Util.DesktopShortcut(), appExe, dir, "Run AI coding agents side by side on Windows");
+                Util.CreateShortcut(Util.DesktopShortcut(), appExe, dir, BuildInfo.Description);
 
             if (opt.Register) {
                 prog(98, "Finishing...");
-                using (RegistryKey key = Registry.CurrentUser.CreateSubKey(
-                    @"Software\Microsoft\Windows\CurrentVersion\Uninstall\AgentDock")) {
+                using (RegistryKey key = Registry.CurrentUser.CreateSubKey(BuildInfo.UninstallKey)) {
                     if (key != null) {
-                        key.SetValue("DisplayName", "AgentDock");
-                        key.SetValue("DisplayVersion", "1.8.1");
-                        key.SetValue("Publisher", "Cysabex Labs");
+                        key.SetValue("DisplayName", BuildInfo.AppName);
+                        key.SetValue("DisplayVersion", BuildInfo.Version);
+                        key.SetValue("Publisher", BuildInfo.Publisher);
                         key.SetValue("DisplayIcon", appExe);
                         key.SetValue("InstallLocation", dir);
                         key.SetValue("UninstallString", "\"" + uninstExe + "\" /uninstall");

@@ -29,7 +29,7 @@ namespace AgentDockSetup {
 
             // A blank /D= value falls back to the default folder.
             bool customDir = !string.IsNullOrWhiteSpace(dirArg);
-            string defaultDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Programs", "AgentDock");
+            string defaultDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Programs", BuildInfo.AppName);
             string dir = customDir ? dirArg : defaultDir;
 
             // Checked first, so /selftest wins over /S.

@@ -46,7 +46,7 @@ namespace AgentDockSetup {
 
         public static string RegisteredInstallDir() {
             try {
-                using (RegistryKey key = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\AgentDock")) {
+                using (RegistryKey key = Registry.CurrentUser.OpenSubKey(BuildInfo.UninstallKey)) {
                     if (key == null) return null;
                     string location = key.GetValue("InstallLocation") as string;
                     // A blank InstallLocation counts as no registration.

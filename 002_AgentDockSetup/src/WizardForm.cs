@@ -313,8 +313,8 @@ namespace AgentDockSetup
                 string chosen = dlg.SelectedPath;
                 // TrimEnd makes "...\AgentDock\" match too, so a chosen AgentDock folder never
                 // becomes AgentDock\AgentDock.
-                bool leaf = Path.GetFileName(chosen.TrimEnd('\\')).Equals("AgentDock", StringComparison.OrdinalIgnoreCase);
-                _dirBox.Text = leaf ? chosen : Path.Combine(chosen, "AgentDock");
+                bool leaf = Path.GetFileName(chosen.TrimEnd('\\')).Equals(BuildInfo.AppName, StringComparison.OrdinalIgnoreCase);
+                _dirBox.Text = leaf ? chosen : Path.Combine(chosen, BuildInfo.AppName);
             }
         }
 
