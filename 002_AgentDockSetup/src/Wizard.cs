@@ -67,8 +67,8 @@ namespace AgentDockSetup {
     // Fit() measures the same WordBreak layout that painting uses, at the control's own Width.
     sealed class Txt : Label {
         /// <summary>
-        /// Must match the multiline flags in OnPaint, or Fit measures a different wrap than is
-        /// drawn. Fit ignores SingleLine.
+        /// OnPaint draws multiline text with these flags, so Fit measures the wrap that is drawn.
+        /// Fit ignores SingleLine.
         /// </summary>
         const TextFormatFlags Flags = TextFormatFlags.NoPrefix | TextFormatFlags.WordBreak | TextFormatFlags.NoPadding;
         public bool SingleLine;
@@ -91,7 +91,7 @@ namespace AgentDockSetup {
         }
 
         protected override void OnPaint(PaintEventArgs e) {
-            TextFormatFlags flags = TextFormatFlags.NoPrefix | TextFormatFlags.WordBreak | TextFormatFlags.NoPadding;
+            TextFormatFlags flags = Flags;
             // PathEllipsis shortens a long path in the middle so it stays on one line.
             if (SingleLine) flags = TextFormatFlags.NoPrefix | TextFormatFlags.PathEllipsis |
                 TextFormatFlags.SingleLine | TextFormatFlags.NoPadding;

@@ -50,8 +50,8 @@ namespace AgentDockSetup
         public WizardForm(string installDir)
         {
             InitWindow("AgentDock Setup", W, H, BarH);
-            _titleFont = new Font("Segoe UI Semibold", 15f);
-            _bigTitleFont = new Font("Segoe UI Semibold", 20f);
+            _titleFont = new Font(Ui.FontNameBold, 15f);
+            _bigTitleFont = new Font(Ui.FontNameBold, 20f);
 
             // A result of 0 or less hides the space-needed text and skips the free-space check in
             // TryStartInstall.
@@ -84,8 +84,8 @@ namespace AgentDockSetup
         Panel NewPage(int index)
         {
             Panel p = new Panel();
-            // The page height 346 is H - BarH (400 - 54).
-            p.Bounds = new Rectangle(0, 0, S(W), S(346));
+            // A page fills the window above the bar.
+            p.Bounds = new Rectangle(0, 0, S(W), S(H - BarH));
             p.BackColor = Ui.PageColor;
             p.Visible = false;
             Controls.Add(p);
