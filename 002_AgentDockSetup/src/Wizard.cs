@@ -136,7 +136,7 @@ namespace AgentDockSetup {
     // Shared window plumbing for the installer's windows.
     // They lay out in 96-dpi design pixels and scale at placement time via S().
     partial class BaseWindow : Form {
-        protected float Dpi = 1f;
+        protected float DpiScale = 1f;
         protected Panel Bar;
         protected Font BodyFont;
 
@@ -144,7 +144,7 @@ namespace AgentDockSetup {
         /// Math.Round rounds halves to even. At 1.25, S(88) is 110 but S(26) is 32, since 32.5
         /// rounds down.
         /// </summary>
-        protected int S(int v) { return (int)Math.Round(v * Dpi); }
+        protected int S(int v) { return (int)Math.Round(v * DpiScale); }
 
         protected void InitWindow(string caption, int width, int height, int barHeight) {
             // Turned off so WinForms does not scale a second time on top of S().
@@ -152,7 +152,7 @@ namespace AgentDockSetup {
             BodyFont = new Font(Ui.FontName, 9F);
             Font = BodyFont;
             // Must be set before ClientSize, the bar or any button, since S() reads it.
-            Dpi = Ui.ScaleOf(this);
+            DpiScale = Ui.ScaleOf(this);
             Text = caption;
             FormBorderStyle = FormBorderStyle.FixedDialog;
             MaximizeBox = false;
@@ -195,7 +195,7 @@ namespace AgentDockSetup {
         protected int Below(Control c, int gap) {
             // Converts back to design pixels and rounds up, so the gap never shrinks. For example,
             // Bottom 101 at 1.25 gives 80.8, then 81.
-            return (int)Math.Ceiling(c.Bottom / Dpi) + gap;
+            return (int)Math.Ceiling(c.Bottom / DpiScale) + gap;
         }
     }
 }
