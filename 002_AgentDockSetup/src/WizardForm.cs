@@ -230,7 +230,7 @@ namespace AgentDockSetup
             _statusText.Text = message;
         }
 
-        /// <summary>Used by --self-test: drives the wizard with a removable dir.</summary>
+        /// <summary>Used by /selftest: drives the wizard with a removable dir.</summary>
         public int TestInstall(string dir)
         {
             _testMode = true;              // keep the registry untouched
@@ -253,7 +253,7 @@ namespace AgentDockSetup
             return _page;
         }
 
-        /// <summary>Used by --self-test to show the failure page.</summary>
+        /// <summary>Used by /selftest to show the failure page.</summary>
         public void ShowFailure(string message)
         {
             _failText.Text = message;
