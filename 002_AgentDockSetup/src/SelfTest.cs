@@ -59,7 +59,7 @@ namespace AgentDockSetup
             try
             {
                 string lnk = Path.Combine(outDir, "selftest.lnk");
-                string target = System.Windows.Forms.Application.ExecutablePath;
+                string target = Application.ExecutablePath;
                 Util.CreateShortcut(lnk, target, Path.GetDirectoryName(target), BuildInfo.Description);
                 string back = Util.ReadShortcutTarget(lnk);
                 // The link is removed before the result is reported. Targets are compared ignoring

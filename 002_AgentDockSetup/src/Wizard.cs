@@ -45,9 +45,9 @@ namespace AgentDockSetup {
         // Saves the form's client area as a PNG. DoEvents + an explicit refresh first, so a
         // freshly shown page paints before the capture reads it.
         public static void Snap(Form f, string path) {
-            System.Windows.Forms.Application.DoEvents();
+            Application.DoEvents();
             f.Refresh();
-            System.Windows.Forms.Application.DoEvents();
+            Application.DoEvents();
             // The bitmap spans the whole window including its frame. The client part is cropped
             // out below.
             using (Bitmap all = new Bitmap(f.Width, f.Height)) {
