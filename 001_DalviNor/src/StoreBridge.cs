@@ -51,7 +51,7 @@ internal sealed class StoreBridge
             // binding.
             WinRT.Interop.InitializeWithWindow.Initialize(_ctx, _hwnd);  // dialogs need an owner window
         }
-        return _ctx!;
+        return _ctx;
     }
 
     // App-license snapshot: the first active add-on license for a known SKU
